@@ -20,12 +20,13 @@ namespace BIMS_ISoftControler.Tests
         public bool mSaved = false;
         public ManualResetEventSlim mStarted = new ManualResetEventSlim(false);
         public ManualResetEventSlim mGate = null;
+        public bool mThrow = false;
 
         public SampleTask(DateTime _executeTime) : base("G1", "OneShot", _executeTime, eTaskPriority.Normal)
         {
         }
 
-        public SampleTask(TimeSpan _interval) : base("G2", "Cycle", DateTime.Now, _interval, eTaskPriority.Higher)
+        public SampleTask(TimeSpan _interval, double _firstInSeconds = 0) : base("G2", "Cycle", DateTime.Now.AddSeconds(_firstInSeconds), _interval, eTaskPriority.Higher)
         {
         }
 
@@ -53,6 +54,10 @@ namespace BIMS_ISoftControler.Tests
             int run = Interlocked.Increment(ref mRuns);
             reportProgress("item", run, 3);
             mStarted.Set();
+            if (mThrow)
+            {
+                throw new InvalidOperationException("body failed");
+            }
             if (null != mGate)
             {
                 mGate.Wait(5000);
@@ -139,6 +144,11 @@ namespace BIMS_ISoftControler.Tests
             Assert.True(task.IsValid);
             Assert.Equal(task.LastExecuteTime.AddMinutes(1), task.NextExecuteTime);
             Assert.False(task.IsExecuteRightAway);
+
+            SampleTask later = new SampleTask(TimeSpan.FromMinutes(1), 60);
+            Assert.False(later.IsExecuteRightAway);
+            Assert.InRange(later.NextExecuteTime, DateTime.Now.AddSeconds(55), DateTime.Now.AddSeconds(60));
+            Assert.True(new SampleTask(TimeSpan.FromMinutes(1), -60).IsExecuteRightAway);
         }
 
         [Fact]
@@ -183,7 +193,9 @@ namespace BIMS_ISoftControler.Tests
             AutoResetEvent watchedChanged = new AutoResetEvent(false);
             string err;
             task.hEventAutoWatchedChange += (g, n, b) => { lock (watched) { watched.Add(b); } watchedChanged.Set(); };
+            task.hEventAutoWatchedChange += (g, n, b) => { };
             task.hEventTaskExecuteApply += (s, e) => ((ITimerTask)s).AsyncExecuteTask(out err);
+            task.hEventTaskExecuteApply += (s, e) => { };
 
             task.IsOwnWatchedThread = true;
             Assert.True(watchedChanged.WaitOne(5000));
@@ -193,6 +205,22 @@ namespace BIMS_ISoftControler.Tests
             task.IsOwnWatchedThread = false;
             Assert.True(watchedChanged.WaitOne(5000));
             Assert.Equal(new[] { true, false }, watched);
+        }
+
+        [Fact]
+        public void ThrowingTaskBody_LeavesTaskFreeToRunAgain()
+        {
+            SampleTask task = new SampleTask(TimeSpan.FromMinutes(1));
+            SampleTask asyncTask = new SampleTask(TimeSpan.FromMinutes(1));
+            string err;
+            task.mThrow = asyncTask.mThrow = true;
+
+            Assert.Throws<InvalidOperationException>(() => task.ExecuteTask(out err));
+            Assert.False(task.IsExecuting);
+
+            Assert.True(asyncTask.AsyncExecuteTask(out err));
+            Assert.True(asyncTask.mStarted.Wait(5000));
+            Assert.True(SpinWait.SpinUntil(() => !asyncTask.IsExecuting, 5000));
         }
 
         [Fact]

@@ -48,8 +48,13 @@ namespace BIMS_ISoftControler.Models
         /// </summary>
         private volatile bool mIsExecuting = false;
         /// <summary>
-        /// MaxValue means "never run since last (re)configuration"; cyclic tasks treat it as due
-        /// immediately.
+        /// Makes the check and the claim of mIsExecuting one step, so two threads never both
+        /// start a run.
+        /// </summary>
+        private readonly object mExecuteLock = new object();
+        /// <summary>
+        /// MaxValue means "never run since last (re)configuration"; cyclic tasks then fall due at
+        /// their first execute time.
         /// </summary>
         private DateTime mLastExecuteTime = DateTime.MaxValue;
         private BackgroundWorker mBackWorker = null;
@@ -149,9 +154,12 @@ namespace BIMS_ISoftControler.Models
 
                     if (null != hEventAutoWatchedChange)
                     {
-                        // Raised asynchronously so the setter returns without waiting on
-                        // listeners.
-                        hEventAutoWatchedChange.BeginInvoke(mGuid, mName, mIsOwnThread, null, null);
+                        // Raised asynchronously, one listener at a time, so the setter returns
+                        // without waiting on listeners.
+                        foreach (BIMSTaskAutoWatchedChange listener in hEventAutoWatchedChange.GetInvocationList())
+                        {
+                            listener.BeginInvoke(mGuid, mName, mIsOwnThread, null, null);
+                        }
                     }
                 }
             }
@@ -192,6 +200,11 @@ namespace BIMS_ISoftControler.Models
                 if (!mIsValid)
                 {
                     mIsValid = true;
+                    // An own watcher that ended when the task turned invalid starts polling again.
+                    if (mIsOwnThread && !mBackWorker.IsBusy)
+                    {
+                        mBackWorker.RunWorkerAsync();
+                    }
                     if (null != hEventTaskValidChange)
                     {
                         hEventTaskValidChange.Invoke(mGuid, mName, true);
@@ -236,6 +249,11 @@ namespace BIMS_ISoftControler.Models
                     if (!mIsValid)
                     {
                         mIsValid = true;
+                        // An own watcher that ended when the task turned invalid starts polling again.
+                        if (mIsOwnThread && !mBackWorker.IsBusy)
+                        {
+                            mBackWorker.RunWorkerAsync();
+                        }
                         if (null != hEventTaskValidChange)
                         {
                             hEventTaskValidChange.Invoke(mGuid, mName, true);
@@ -280,13 +298,12 @@ namespace BIMS_ISoftControler.Models
                 DateTime nextTime = DateTime.MaxValue;
                 DateTime now = DateTime.Now;
 
-                // For a cyclic task never run, the next time is now, so it is due on the first
-                // check.
+                // For a cyclic task never run, the next time is its first execute time.
                 if (mIsCycle)
                 {
                     if (mLastExecuteTime == DateTime.MaxValue)
                     {
-                        nextTime = now;
+                        nextTime = mExecuteTime;
                     }
                     else
                     {
@@ -315,7 +332,8 @@ namespace BIMS_ISoftControler.Models
                 TimeSpan span = TimeSpan.MaxValue;
                 if (nextTime.CompareTo(now) <= 0)
                 {
-                    span = now.Subtract(nextTime);
+                    // An overdue cyclic run is due at once, however late the check comes.
+                    span = mIsCycle ? TimeSpan.Zero : now.Subtract(nextTime);
                 }
                 else
                 {
@@ -352,7 +370,7 @@ namespace BIMS_ISoftControler.Models
                 {
                     if (mLastExecuteTime == DateTime.MaxValue)
                     {
-                        return DateTime.Now;
+                        return mExecuteTime;
                     }
                     else
                     {
@@ -404,8 +422,7 @@ namespace BIMS_ISoftControler.Models
 
         /// <summary>
         /// Cyclic constructor marks the task valid directly without checking the interval or
-        /// raising the validity event; the first execute time is stored but never consulted for
-        /// cyclic scheduling.
+        /// raising the validity event; the first run is due at the first execute time.
         /// </summary>
         public TimerTaskModel(string _strGuid, string _strName, DateTime _firstExecuteTime, TimeSpan _ExecuteInterval, eTaskPriority _priority)
         {
@@ -447,72 +464,83 @@ namespace BIMS_ISoftControler.Models
         }
 
         /// <summary>
-        /// Runs the override on the caller's thread. If onExecuteTask throws, mIsExecuting stays
-        /// true and blocks all later runs.
+        /// Runs the override on the caller's thread. If onExecuteTask throws, the exception reaches
+        /// the caller and the task is left as after a finished run.
         /// </summary>
         public bool ExecuteTask(out string _errContext)
         {
-            if (!mIsValid)
+            lock (mExecuteLock)
             {
-                _errContext = "任务已失效";
-                return false;
+                if (!mIsValid)
+                {
+                    _errContext = "任务已失效";
+                    return false;
+                }
+
+                if (mIsExecuting)
+                {
+                    _errContext = "任务正在被执行";
+                    return false;
+                }
+
+                if (!IsExecuteRightAway)
+                {
+                    _errContext = "该任务不能在当前时间执行或已失效";
+                    return false;
+                }
+
+                mIsExecuting = true;
+                _errContext = null;
+                // Stamped before running so a cyclic task's next due time counts from the start of
+                // this run.
+                mLastExecuteTime = DateTime.Now;
             }
 
-            if (mIsExecuting)
+            try
             {
-                _errContext = "任务正在被执行";
-                return false;
+                onExecuteTask(null, null);
             }
-
-            if (!IsExecuteRightAway)
+            finally
             {
-                _errContext = "该任务不能在当前时间执行或已失效";
-                return false;
+                if (!mIsCycle)
+                {
+                    // A one-shot task invalidates itself after running, raising the validity event.
+                    IsValid = false;
+                }
+
+                mIsExecuting = false;
             }
-
-            mIsExecuting = true;
-            _errContext = null;
-            // Stamped before running so a cyclic task's next due time counts from the start of
-            // this run.
-            mLastExecuteTime = DateTime.Now;
-
-            onExecuteTask(null, null);
-
-            if (!mIsCycle)
-            {
-                // A one-shot task invalidates itself after running, raising the validity event.
-                IsValid = false;
-            }
-
-            mIsExecuting = false;
             return true;
         }
 
         public bool AsyncExecuteTask(out string _errContext)
         {
-            if (!mIsValid)
+            lock (mExecuteLock)
             {
-                _errContext = "任务已失效";
-                return false;
-            }
+                if (!mIsValid)
+                {
+                    _errContext = "任务已失效";
+                    return false;
+                }
 
-            if (mIsExecuting)
-            {
-                _errContext = "任务正在被执行";
-                return false;
-            }
+                if (mIsExecuting)
+                {
+                    _errContext = "任务正在被执行";
+                    return false;
+                }
 
-            if (!IsExecuteRightAway)
-            {
-                _errContext = "该任务不能在当前时间执行或已失效";
-                return false;
-            }
+                if (!IsExecuteRightAway)
+                {
+                    _errContext = "该任务不能在当前时间执行或已失效";
+                    return false;
+                }
 
-            _errContext = null;
-            mLastExecuteTime = DateTime.Now;
-            // Set before dispatch so a second call in the meantime is refused; the callback clears
-            // it.
-            mIsExecuting = true;
+                _errContext = null;
+                mLastExecuteTime = DateTime.Now;
+                // Set before dispatch so a second call in the meantime is refused; the callback clears
+                // it.
+                mIsExecuting = true;
+            }
 
             EventHandler d = new EventHandler(onExecuteTask);
             // The delegate passes itself as state so the callback can call EndInvoke on it.
@@ -574,7 +602,10 @@ namespace BIMS_ISoftControler.Models
                         // Raised asynchronously every 100 ms while the task stays due, so a
                         // listener can receive several notifications within the 5-second window
                         // unless it starts execution promptly.
-                        hEventTaskExecuteApply.BeginInvoke(this, null, null, null);
+                        foreach (EventHandler listener in hEventTaskExecuteApply.GetInvocationList())
+                        {
+                            listener.BeginInvoke(this, null, null, null);
+                        }
                     }
                 }
 
@@ -609,9 +640,15 @@ namespace BIMS_ISoftControler.Models
             {
                 EventHandler d = _ar.AsyncState as EventHandler;
 
-                // EndInvoke rethrows any exception from onExecuteTask here, in which case
-                // mIsExecuting is not cleared.
-                d.EndInvoke(_ar);
+                // EndInvoke rethrows any exception from onExecuteTask here; no caller waits for an
+                // asynchronous run, and rethrown on this pool thread it would end the process.
+                try
+                {
+                    d.EndInvoke(_ar);
+                }
+                catch (Exception)
+                {
+                }
             }
 
             this.mIsExecuting = false;
