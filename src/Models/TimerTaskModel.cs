@@ -609,7 +609,7 @@ namespace BIMS_ISoftControler.Models
                     }
                 }
 
-                System.Threading.Thread.Sleep(100);     // 每0.1秒轮询一次
+                Thread.Sleep(100);     // 每0.1秒轮询一次
             }
         }
 
