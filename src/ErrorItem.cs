@@ -91,7 +91,7 @@ namespace BIMS_ISoftControler
 
         #region Function
         /// <summary>
-        /// To of Object
+        /// 以 [名字]---[功能]---[错误信息]---[等级] 的形式输出错误项目
         /// </summary>
         /// <returns></returns>
         public override string ToString()
